@@ -1,0 +1,8 @@
+namespace Lorvator.Collaboration
+{
+    public interface ICommunicationClient
+    {
+        string UniqueID { get; }
+        string Name { get; set; }
+    }
+}

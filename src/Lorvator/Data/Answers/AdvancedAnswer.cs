@@ -1,0 +1,7 @@
+namespace Lorvator.Data.Answers
+{
+	public class AdvancedAnswer
+	{
+		public string AnswerType { get; set; }
+	}
+}
