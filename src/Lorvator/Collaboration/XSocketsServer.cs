@@ -393,7 +393,7 @@ namespace Lorvator.Collaboration
 				));
 				return;
 			}
-			else if ((incomingSessionID != Guid.Empty) && !isReconnect)
+			else if ((incomingSessionID != Guid.Empty) && (incomingSessionID != this.sessionID))
 			{
 				invoker.BeginInvoke((Action)
 				(
