@@ -34,7 +34,7 @@ namespace Lorvator.Collaboration.Tests
 			thread.IsBackground = true;
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
-			created.WaitOne();
+			Assert.True(created.WaitOne(10000), "the UI thread did not start");
 			return control;
 		});
 
@@ -141,9 +141,9 @@ namespace Lorvator.Collaboration.Tests
 
 		public void Dispose()
 		{
+			// The receiving thread takes the server's answer
 			if (socket.State == WebSocketState.Open)
-				socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait(2000);
-			socket.Dispose();
+				socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait();
 		}
 	}
 }
