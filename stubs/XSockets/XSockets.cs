@@ -257,7 +257,6 @@ namespace XSockets.Plugin.Framework
 					server = new WebSocketServer(IPAddress.Parse(setting.Endpoint.Host), setting.Endpoint.Port);
 					// Binds again at once after a stop that closed connections
 					server.ReuseAddress = true;
-					WebSocketServer listener = server;
 					foreach (Type type in ControllerTypes())
 					{
 						server.AddWebSocketService<Session>("/" + type.Name, session => {
@@ -266,7 +265,7 @@ namespace XSockets.Plugin.Framework
 							// Its per-message compression keeps no context between messages, which
 							// browsers expect, so it is not offered
 							session.IgnoreExtensions = true;
-							session.OriginValidator = origin => { lock (accepting) return accepting.Contains(listener); };
+							session.OriginValidator = origin => { lock (accepting) return accepting.Contains(server); };
 						});
 					}
 					try {
