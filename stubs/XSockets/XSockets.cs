@@ -247,6 +247,8 @@ namespace XSockets.Plugin.Framework
 
 		public void StartServers(bool unusedFirst, bool unusedSecond, List<IConfigurationSetting> settings)
 		{
+			List<Type> controllerTypes = ControllerTypes().ToList();
+
 			foreach (IConfigurationSetting setting in settings)
 			{
 				WebSocketServer server;
@@ -257,13 +259,13 @@ namespace XSockets.Plugin.Framework
 					server = new WebSocketServer(IPAddress.Parse(setting.Endpoint.Host), setting.Endpoint.Port);
 					// Binds again at once after a stop that closed connections
 					server.ReuseAddress = true;
-					foreach (Type type in ControllerTypes())
+					foreach (Type type in controllerTypes)
 					{
 						server.AddWebSocketService<Session>("/" + type.Name, session => {
 							session.ControllerType = type;
 							session.Connected = Connected;
-							// Its per-message compression keeps no context between messages, which
-							// browsers expect, so it is not offered
+							// With its per-message compression offered, every message after the first
+							// reached a WebSocket client empty
 							session.IgnoreExtensions = true;
 							session.OriginValidator = origin => { lock (accepting) return accepting.Contains(server); };
 						});
