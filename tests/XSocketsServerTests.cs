@@ -144,11 +144,14 @@ namespace Lorvator.Collaboration.Tests
 
 				Participant.Present(server);
 
-				JToken settings = idle.Expect("StartPresentation")["presentationSettings"];
+				JToken started = idle.Expect("StartPresentation");
+				JToken settings = started["presentationSettings"];
 				Assert.NotEqual((string)idle.Started["presentationSettings"]["sessionID"], (string)settings["sessionID"]);
 				Assert.Equal(Screen.PrimaryScreen.Bounds.Width, (int)settings["canvasWidth"]);
-				// The busy one got no StartPresentation, and finds the queue cleared
+				// The busy one gets it from the queue, which holds nothing older
 				busy.Send("NextClientMessage", new { PreviousMessageNumber = 0 });
+				Assert.Equal((string)settings["sessionID"], (string)busy.Expect("StartPresentation")["presentationSettings"]["sessionID"]);
+				busy.Send("NextClientMessage", new { PreviousMessageNumber = (int)started["messageNumber"] });
 				busy.Expect("noMoreMessages");
 			}
 		}

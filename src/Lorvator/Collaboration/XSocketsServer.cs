@@ -1077,7 +1077,11 @@ namespace Lorvator.Collaboration
 				return;
 			}
 			
-			var message = CreateStartPresentationObject (presentationSettings, presentation, presentationXML, presenterAppName, presenterAppID, sessionID);
+			var message = Newtonsoft.Json.Linq.JObject.FromObject(CreateStartPresentationObject (presentationSettings, presentation, presentationXML, presenterAppName, presenterAppID, sessionID));
+
+			// Queued with its number like the other queued messages, so a client can ask past it
+			message["messageNumber"] = messageQueue.NextMessageNumber;
+			messageQueue.Add(new Message {Name = "StartPresentation", Data = message});
 
 			lastMessageTime = System.DateTime.Now;
 			// Only clients that are not Busy get StartPresentation pushed here. Busy clients are
