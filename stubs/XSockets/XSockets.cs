@@ -276,7 +276,8 @@ namespace XSockets.Plugin.Framework
 					catch (InvalidOperationException e) {
 						if (OnError != null)
 							OnError(this, new OnErrorArgs(e, setting.Endpoint + " did not start"));
-						continue;
+						// As the caller expects: the SocketException, such as for a port in use
+						throw e.InnerException ?? e;
 					}
 					servers.Add(key, server);
 				}

@@ -112,13 +112,14 @@ namespace Lorvator.Collaboration
 			{	
 				Trace.WriteLine(ce.CustomMessage);
 				Trace.WriteLine(ce.StackTrace);
+				throw;
 			}
 			catch (System.Exception excp)
 			{
 				Trace.WriteLine(excp.ToString());
+				throw;
 			}
 
-			// If GetExport threw, xsocket is still null at this point.
 			xsocket.OnError += new EventHandler<OnErrorArgs>(xsocket_OnError);
 		}
 
@@ -190,6 +191,7 @@ namespace Lorvator.Collaboration
 			{
 				System.Diagnostics.Trace.WriteLine("System.Net.Sockets.SocketException Error Code: " + se.ErrorCode.ToString());
 				System.Diagnostics.Trace.WriteLine(se);
+				throw;
 			}
 
 			return xsettings;
