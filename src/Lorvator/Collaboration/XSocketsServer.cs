@@ -591,7 +591,7 @@ namespace Lorvator.Collaboration
 			}
 		}
 		
-		private ICommunicationClient GetCommunicationClient(IXSocketController xSocketsClient)
+		private ICommunicationClient GetCommunicationClient(IXSocketController xSocketController)
 		{
 			ICommunicationClient client = null;
 			
@@ -599,7 +599,7 @@ namespace Lorvator.Collaboration
 			// assumes every entry is an XSocketsClient.
 			foreach (XSocketsClient c in new List<ICommunicationClient>(Clients))
 			{
-				if (object.ReferenceEquals(c.Client, xSocketsClient))
+				if (object.ReferenceEquals(c.Client, xSocketController))
 				{
 					client = c;
 					break;
