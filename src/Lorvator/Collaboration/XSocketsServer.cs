@@ -1203,9 +1203,8 @@ namespace Lorvator.Collaboration
 
 			// Create a timer during which time clients can request their final 'nextClientMessages'
 			endPresentationARE = new System.Threading.AutoResetEvent(false);
-			// A one-shot timer: after 2000 ms every client is closed. A period of -1 means it
-			// never repeats.
-			endPresentationTimer = new System.Threading.Timer(new System.Threading.TimerCallback(endPresentationTimer_tick), this, 2000, -1);
+			// A one-shot timer: after 2000 ms every client is closed.
+			endPresentationTimer = new System.Threading.Timer(new System.Threading.TimerCallback(endPresentationTimer_tick), this, 2000, Timeout.Infinite);
 		}
 
 		private void endPresentationTimer_tick(object state)
