@@ -1,5 +1,7 @@
 namespace Lorvator.Collaboration
 {
+	using XSockets.Core.Common.Globals;
+
 	/// <summary>
 	/// A participant known to XSocketsServer, through the controller of its connection.
 	/// </summary>
@@ -10,7 +12,7 @@ namespace Lorvator.Collaboration
 			Client = client;
 		}
 
-		public CollaborationController Client { get; private set; }
+		public IXSocketController Client { get; private set; }
 
 		// Set for clients (Windows Phone) that need their replies slowed down
 		public bool IsFallback { get; set; }

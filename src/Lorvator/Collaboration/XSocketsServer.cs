@@ -926,7 +926,7 @@ namespace Lorvator.Collaboration
 									continue;
 								}
 
-								collaborationController = (c as XSocketsClient).Client as CollaborationController;	
+								collaborationController = c.Client as CollaborationController;	
 								
 								Message nextMessage = GetNextValidMessageInQueue(collaborationController.LastSentMessageNumber);
 								
@@ -944,7 +944,7 @@ namespace Lorvator.Collaboration
 								{
 									if (c.IsFallback)
 									{
-										collaborationController = (c as XSocketsClient).Client as CollaborationController;	
+										collaborationController = c.Client as CollaborationController;	
 										
 										Message nextMessage = GetNextValidMessageInQueue(collaborationController.LastSentMessageNumber);
 										
