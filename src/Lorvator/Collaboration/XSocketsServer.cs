@@ -180,8 +180,7 @@ namespace Lorvator.Collaboration
 				// does not parse.
 				System.Uri serverURI = this.GetUri("ws://" + ipAddress + ":" + Port);
 
-				XSockets.Core.Configuration.ConfigurationSetting setting = new XSockets.Core.Configuration.ConfigurationSetting(serverURI.ToString());
-				xsettings.Add(setting);
+				xsettings.Add(new XSockets.Core.Configuration.ConfigurationSetting(serverURI.ToString()));
 			}
 			try
 			{
@@ -993,8 +992,7 @@ namespace Lorvator.Collaboration
 			
 			// If we can, updated the question with the best HQ image
 			if (q.HighQualityImage != null) {
-				string message = Data.ConvertImageToBase64String(q.HighQualityImage, ImageFormat.Jpeg);
-				lastScreenShotBase64Image = message;
+				lastScreenShotBase64Image = Data.ConvertImageToBase64String(q.HighQualityImage, ImageFormat.Jpeg);
 			}
 			else {
 				lastScreenShotBase64Image = q.Base64ImageString;
@@ -1005,9 +1003,7 @@ namespace Lorvator.Collaboration
 		{
 			// The SetQuestion payload carries lastScreenShotBase64Image, so
 			// UpdateCurrentQuestioAndScreenshot has to run before this.
-			var message = new global::CollaborationServer.CommunicationsServer.XSockets.SetQuestionMessage(messageQueue.NextMessageNumber, q.QuestionID, q.SlideNumber, lastScreenShotBase64Image);
-
-			return message;
+			return new global::CollaborationServer.CommunicationsServer.XSockets.SetQuestionMessage(messageQueue.NextMessageNumber, q.QuestionID, q.SlideNumber, lastScreenShotBase64Image);
 		}
 
 		private object CreateCollaborationPoseQuestionOjbect(Question q)
@@ -1158,12 +1154,10 @@ namespace Lorvator.Collaboration
 				presenterAppName, presenterAppID = presenterAppID.ToString(), sessionID
 			};
 			
-			var message = new
+			return new
 			{	presentationSettings = presentationSettingsJSON,
 				presentationXML = presentationXML.ToString(SaveOptions.DisableFormatting)
 			};
-			
-			return message;
 		}
 		
 		#endregion Start Presentation
