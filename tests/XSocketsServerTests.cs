@@ -13,7 +13,7 @@ namespace Lorvator.Collaboration.Tests
 	using Xunit;
 
 	/// <summary>
-	/// The server's jobs, each as the presenter application and real participants use it.
+	/// The server's tasks, each as the presenter application and real participants use it.
 	/// </summary>
 	public class XSocketsServerTests
 	{
