@@ -77,7 +77,7 @@ namespace Lorvator.Collaboration
 
 		#endregion End Presentation Timer management
 
-		// true for clients are allowed to login
+		// true when clients are not allowed to log in
 		private bool clientLoginsDisabled = false;
 
 		// maximum number of client
@@ -1348,8 +1348,6 @@ namespace Lorvator.Collaboration
 			foreach (ICommunicationClient c in clientsToClear)
 			{
 				XSocketsClient xSocketsClient = c as XSocketsClient;
-				// Same pattern as the other sends: the payload is built on the calling thread and
-				// sent from the invoker's queue.
 				if (xSocketsClient == null)
 				{
 					// Stops at the first entry that is not an XSocketsClient, and the entries
